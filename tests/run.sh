@@ -18,11 +18,11 @@ run() { # run EXE KEY... -- ARGUMENT...: sets rc; the program's stderr is in $HO
 }
 keys() { find "$HOME/.mono" -name values.xml 2>/dev/null | wc -l; }
 notice() { grep -qx "SHChangeNotify $1" "$HOME/err"; }
-install() { app=$HOME/.local/share/ElementsCaches/ElementsCaches.exe; run "$exe" Return Return --; }
+install_app() { app=$HOME/.local/share/ElementsCaches/ElementsCaches.exe; run "$exe" Return Return --; }
 
 test_bad_arguments() { run "$exe" -- /show /hide; [ $rc = 2 ]; }
 test_install() {
-  install && [ $rc = 0 ] && cmp -s "$exe" "$app" && notice 0x8000000 && [ $(keys) = 13 ] || return 1
+  install_app && [ $rc = 0 ] && cmp -s "$exe" "$app" && notice 0x8000000 && [ $(keys) = 13 ] || return 1
   grep -q "&quot;$app&quot; /uninstall<" "$HOME"/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/elementscaches/values.xml || return 1
   for menu in directory/background/shell desktopbackground/shell directory/shell; do
     verb=$HOME/.mono/registry/CurrentUser/software/classes/$menu/elementscaches
@@ -37,7 +37,7 @@ test_show_then_hide() {
 }
 test_show_not_applied() { mkdir "$HOME/.shellstate"; run "$exe" Return -- /show; [ $rc = 1 ] && ! notice "0x1000 $HOME/Desktop"; }
 test_uninstall() {
-  install && run "$app" Escape -- /uninstall && [ $rc = 0 ] && [ $(keys) = 13 ] || return 1
+  install_app && run "$app" Escape -- /uninstall && [ $rc = 0 ] && [ $(keys) = 13 ] || return 1
   run "$app" Return Return -- /uninstall; [ $rc = 0 ] && [ $(keys) = 0 ] && notice 0x8000000 &&
     grep -q "^cmd.exe in $HOME/.local/share: .*del /q ElementsCaches.*ElementsCaches.exe" "$HOME/err"
 }
